@@ -589,8 +589,7 @@ public class DebugPanel : MonoBehaviour
         }
         double age = UnityEngine.Time.realtimeSinceStartupAsDouble - record.ReceivedAt;
         GUILayout.Label(FormattableString.Invariant(
-            $"Снимок #{record.Snapshot.sequence}: {age:0.0} с назад, "
-            + $"{record.Bytes.Length} Б, преемников {record.Snapshot.successors.Count}"));
+            $"Снимок #{record.Snapshot.sequence}: {age:0.0} с назад, {record.Bytes.Length} Б, преемников {record.Snapshot.successors.Count}"));
         GUILayout.Label("Причина: " + record.Reason
             + $"   хранится {manager.Snapshots.Records.Count}/{manager.Snapshots.Capacity}");
         GUILayout.Label(saveSnapshotKey + " — сохранить в файл, "
@@ -686,7 +685,7 @@ public class DebugPanel : MonoBehaviour
             return;
         }
         var settings = chat.Settings;
-        string mode = settings.Mode == VoiceMode.PushToTalk
+        string mode = settings.Mode == VoiceActivationMode.PushToTalk
             ? "по кнопке (" + chat.TalkKey + ")"
             : FormattableString.Invariant(
                 $"голосом (чувств. {settings.VoiceActivationSensitivity:0.00}, речь {(chat.VoiceDetected ? "есть" : "нет")})");

@@ -5,7 +5,7 @@ using UnityEngine;
 /// Mirrors one player's server-side state into SyncVars and draws that player's bag, hut score and
 /// message on the owning client.
 /// </summary>
-public class GemBagController : NetworkBehaviour
+public partial class GemBagController : NetworkBehaviour
 {
     const float MessageDuration = 3f;
 

@@ -22,9 +22,9 @@ public static class HutRules
         // The owner check comes before the sleeping check, so an owner keeps access to a sleeping
         // hut.
         if (hut.ownerId.IsValid)
-            return hut.ownerId == player.id ? HutAccess.Available : HutAccess.Occupied;
+            return hut.ownerId == player.id ? HutAccess.Allowed : HutAccess.Foreign;
         if (hut.isSleeping) return HutAccess.Sleeping;
-        return player.hutId.IsValid ? HutAccess.PlayerAlreadyHasHut : HutAccess.Available;
+        return player.hutId.IsValid ? HutAccess.AlreadyHasHut : HutAccess.Allowed;
     }
 
     public static bool TryClaim(PlayerState player, HutState hut)

@@ -58,7 +58,7 @@ public sealed class SoundEventServer
     }
 
     /// <summary>Рассылает событие всем взрослым, кроме инициатора, учитывая их слышимость.</summary>
-    public bool Broadcast(SoundEventMessage message, PlayerState initiator)
+    public bool Broadcast(SoundEventMessage message, PlayerState initiator = null)
     {
         GameState state = session()?.State;
         SoundLibrary sounds = library();

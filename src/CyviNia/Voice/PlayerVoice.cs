@@ -1,4 +1,5 @@
 using Adrenak.UniMic;
+using Adrenak.UniVoice;
 using Adrenak.UniVoice.Utils;
 using Mirror;
 using System;
