@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+// The engine stand-in and the game's singletons are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class TestSetup
+{
+    /// <summary>Every test run keeps its saves, prefs and logs in a fresh folder.</summary>
+    [ModuleInitializer]
+    internal static void UseFreshDataFolder() =>
+        Environment.SetEnvironmentVariable("GAME_DATA_DIR",
+            Directory.CreateTempSubdirectory("game-tests-").FullName);
+
+    /// <summary>What the game printed (Debug.Log goes to stdout) while the action ran.</summary>
+    public static string Output(Action action)
+    {
+        TextWriter previous = Console.Out;
+        var writer = new StringWriter();
+        Console.SetOut(writer);
+        try { action(); }
+        finally { Console.SetOut(previous); }
+        return writer.ToString();
+    }
+
+    /// <summary>Destroys the objects and runs a frame, at whose end Unity removes them.</summary>
+    public static void Destroy(params UnityEngine.Object[] objects)
+    {
+        foreach (UnityEngine.Object obj in objects) UnityEngine.Object.Destroy(obj);
+        UnityEngine.PlayerLoop.RunFrame(0.02f);
+    }
+}
