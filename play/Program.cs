@@ -29,8 +29,8 @@ public static class Program
             double now = clock.Elapsed.TotalSeconds;
             float delta = (float)Math.Min(now - last, 0.1);
             last = now;
-            script.Step(delta);
             PlayerLoop.RunFrame(delta);
+            script.Step(delta);
             double sleep = 1.0 / 60 - (clock.Elapsed.TotalSeconds - now);
             if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
         }
