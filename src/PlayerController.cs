@@ -187,13 +187,21 @@ public class PlayerController : NetworkBehaviour
 
         Vector3 wish = Vector3.ClampMagnitude(transform.rotation * new Vector3(input.x, 0f, input.y), 1f);
         bool moving = wish.sqrMagnitude > 0.01f;
-        bool running = sprint && moving && energy > 0f;
-        float speed = (running ? parameters.RunSpeed : parameters.WalkSpeed)
-            * GroundSpeedMultiplier * cheatSpeedMultiplier;
+        float multiplier = GroundSpeedMultiplier * cheatSpeedMultiplier;
+        float speed = (sprint && moving && energy > 0f ? parameters.RunSpeed : parameters.WalkSpeed) * multiplier;
+
+        // On the ground the state follows the speed the last step reached (what the debug panel
+        // measures): faster than walking is running, so slowing down from a run is not a walk.
+        Vector3 horizontal = new Vector3(velocity.x, 0f, velocity.z);
+        float reachedSpeed = horizontal.magnitude;
+        movementState = !grounded
+            ? (jumping && velocity.y > 0f ? PlayerMovementState.Jump : PlayerMovementState.Fall)
+            : reachedSpeed > parameters.WalkSpeed * multiplier + 0.05f ? PlayerMovementState.Run
+            : moving || reachedSpeed > 0.1f ? PlayerMovementState.Walk
+            : PlayerMovementState.Idle;
 
         // Speeding up goes from walk to run speed in the acceleration time; slowing down stops a
         // run in the deceleration time; in the air both are scaled by the air control.
-        Vector3 horizontal = new Vector3(velocity.x, 0f, velocity.z);
         Vector3 target = wish * speed;
         float rate = target.sqrMagnitude > horizontal.sqrMagnitude
             ? Mathf.Max(parameters.RunSpeed - parameters.WalkSpeed, 1f) / Mathf.Max(parameters.AccelerationTime, dt)
@@ -206,8 +214,7 @@ public class PlayerController : NetworkBehaviour
 
         // Energy counts seconds of running: running drains one a second, and after the delay it
         // comes back from empty to full in the full recovery time.
-        bool runningOnGround = running && grounded;
-        if (runningOnGround)
+        if (movementState == PlayerMovementState.Run)
         {
             energy = Mathf.Max(0f, energy - dt);
             sinceEnergySpent = 0f;
@@ -227,6 +234,7 @@ public class PlayerController : NetworkBehaviour
             velocity.y = parameters.JumpVelocity;
             jumping = true;
             grounded = false;
+            movementState = PlayerMovementState.Jump;
             jumpPressedAge = sinceGrounded = float.PositiveInfinity;
         }
         jumpPressedAge += dt;
@@ -237,12 +245,6 @@ public class PlayerController : NetworkBehaviour
             velocity.y += Physics.gravity.y * (parameters.FallGravityMultiplier - 1f) * dt;
         }
         body.linearVelocity = new Vector3(horizontal.x, velocity.y, horizontal.z);
-
-        movementState = !grounded
-            ? (jumping && velocity.y > 0f ? PlayerMovementState.Jump : PlayerMovementState.Fall)
-            : runningOnGround ? PlayerMovementState.Run
-            : moving || horizontal.magnitude > 0.1f ? PlayerMovementState.Walk
-            : PlayerMovementState.Idle;
     }
 
     /// <summary>Noclip: полёт по взгляду без гравитации и столкновений.</summary>

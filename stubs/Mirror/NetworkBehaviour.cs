@@ -17,10 +17,7 @@ namespace Mirror
         public NetworkConnectionToClient connectionToClient => netIdentity.connectionToClient;
 
         public virtual void OnStartServer() { }
-        public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
-        public virtual void OnStopClient() { }
-        public virtual void OnStartLocalPlayer() { }
         public virtual void OnStartAuthority() { }
         public virtual void OnStopAuthority() { }
     }

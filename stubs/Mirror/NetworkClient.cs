@@ -34,7 +34,7 @@ namespace Mirror
 
         public static void UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(NetworkMessages.Id(typeof(T)));
 
-        public static void RegisterPrefab(GameObject prefab)
+        internal static void RegisterPrefab(GameObject prefab)
         {
             NetworkIdentity identity = prefab != null ? prefab.GetComponent<NetworkIdentity>() : null;
             if (identity == null || identity.assetId == 0)
@@ -165,7 +165,6 @@ namespace Mirror
             else if (wasLocalPlayer) localPlayer = null;
             if (isOwner && !wasOwner) identity.Callback(b => b.OnStartAuthority());
             if (!isOwner && wasOwner) identity.Callback(b => b.OnStopAuthority());
-            if (isLocalPlayer && !wasLocalPlayer) identity.Callback(b => b.OnStartLocalPlayer());
         }
 
         // The client forgets an object; objects that are not the host's own and not part of the scene go away.
@@ -174,7 +173,6 @@ namespace Mirror
             spawned.Remove(identity.netId);
             if (!identity.isClient) return;
             SetOwner(identity, false, false);
-            identity.Callback(b => b.OnStopClient());
             identity.isClient = false;
             if (identity.isServer) return;
             if (destroy && identity.sceneId == 0) UnityEngine.Object.Destroy(identity.gameObject);

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Mirror
 {
-    public enum RemovePlayerOptions { KeepActive, Unspawn, Destroy }
+    public enum RemovePlayerOptions { KeepActive }
 
     public static class NetworkServer
     {
@@ -119,7 +119,6 @@ namespace Mirror
             {
                 foreach (NetworkConnectionToClient connection in identity.observers.Values.ToList()) Hide(identity, connection);
                 SetOwner(identity, null);
-                identity.Callback(b => b.OnStopServer());
                 identity.ResetServer();
             }
             if (destroy && obj != null) UnityEngine.Object.Destroy(obj);
@@ -229,14 +228,13 @@ namespace Mirror
             return true;
         }
 
-        // KeepActive leaves the object spawned without an owner.
+        // KeepActive (the only option here) leaves the object spawned, without an owner.
         public static void RemovePlayerForConnection(NetworkConnectionToClient conn, RemovePlayerOptions options)
         {
             NetworkIdentity identity = conn.identity;
             if (identity == null) return;
             conn.identity = null;
-            if (options == RemovePlayerOptions.KeepActive) SetOwner(identity, null);
-            else Remove(identity.gameObject, options == RemovePlayerOptions.Destroy);
+            SetOwner(identity, null);
         }
 
         internal static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
@@ -283,7 +281,6 @@ namespace Mirror
             foreach (NetworkIdentity identity in spawned.Values.ToList())
             {
                 if (identity == null) continue;
-                identity.Callback(b => b.OnStopServer());
                 identity.ResetServer();
                 if (identity.sceneId == 0) UnityEngine.Object.Destroy(identity.gameObject);
             }

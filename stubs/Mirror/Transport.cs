@@ -11,7 +11,7 @@ namespace Mirror
         public const int Unreliable = 1;
     }
 
-    public enum TransportError { DnsResolve, Refused, ConnectionClosed, Unexpected }
+    public enum TransportError { DnsResolve, Refused }
 
     public interface PortTransport
     {

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         static int lastId;
         internal readonly int instanceId = System.Threading.Interlocked.Increment(ref lastId);
-        internal bool destroyed;
+        internal bool destroyed, doomed;
         string m_Name;
 
         internal virtual Object NameOwner => this;

@@ -56,6 +56,7 @@ namespace UnityEngine
 
         internal static void Quit()
         {
+            if (QuitRequested) return;
             foreach (Component c in Sorted()) if (c.awoken && !c.destroyed) Invoke(c, "OnApplicationQuit", null);
             QuitRequested = true;
         }
@@ -97,7 +98,7 @@ namespace UnityEngine
             foreach (Component c in pendingStart.OrderBy(c => c.order).ThenBy(c => c.seq).ToArray())
             {
                 if (c.destroyed) { pendingStart.Remove(c); continue; }
-                if (!c.running) continue;
+                if (!c.running || Doomed(c)) continue;
                 pendingStart.Remove(c);
                 c.started = true;
                 Invoke(c, "Start", null);
@@ -165,7 +166,19 @@ namespace UnityEngine
             if (c.IsEnabled) Wake(c); else Sleep(c);
         }
 
-        internal static void QueueDestroy(Object obj, float delay) => pendingDestroy.Add((obj, Time.timeAsDouble + delay));
+        internal static void QueueDestroy(Object obj, float delay)
+        {
+            obj.doomed |= delay <= 0f;
+            pendingDestroy.Add((obj, Time.timeAsDouble + delay));
+        }
+
+        // Destroyed at the end of this frame: such a component gets no Start.
+        static bool Doomed(Component c)
+        {
+            if (c.doomed) return true;
+            for (Transform t = c.transform; t != null; t = t.parent) if (t.gameObject.doomed) return true;
+            return false;
+        }
 
         static void ProcessDestroys()
         {

@@ -28,7 +28,7 @@ namespace UnityEngine
                     var own = new List<FieldInfo>();
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.IsNotSerialized || !IsSerializable(f.FieldType)) continue;
+                        if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || !IsSerializable(f.FieldType)) continue;
                         if (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || t.Assembly == typeof(Object).Assembly) own.Add(f);
                     }
                     list.InsertRange(0, own);
@@ -41,7 +41,7 @@ namespace UnityEngine
             || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && IsElement(t.GetGenericArguments()[0]));
 
         static bool IsElement(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
-            || (t.IsSerializable && !t.IsArray && t.Assembly != typeof(object).Assembly && !typeof(Delegate).IsAssignableFrom(t));
+            || (t.IsDefined(typeof(SerializableAttribute), false) && !t.IsArray && t.Assembly != typeof(object).Assembly && !typeof(Delegate).IsAssignableFrom(t));
 
         public static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
         {
