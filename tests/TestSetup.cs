@@ -24,11 +24,4 @@ static class TestSetup
         finally { Console.SetOut(previous); }
         return writer.ToString();
     }
-
-    /// <summary>Destroys the objects and runs a frame, at whose end Unity removes them.</summary>
-    public static void Destroy(params UnityEngine.Object[] objects)
-    {
-        foreach (UnityEngine.Object obj in objects) UnityEngine.Object.Destroy(obj);
-        UnityEngine.PlayerLoop.RunFrame(0.02f);
-    }
 }
