@@ -26,8 +26,10 @@ public static class MatchScene
         managerObject.SetActive(false);
         var transport = managerObject.AddComponent<TcpTransport>();
         if (port > 0) transport.Port = (ushort)port;
+        var latency = managerObject.AddComponent<LatencySimulation>(); // for net.simlag, 0 ms until then
+        latency.wrap = transport;
         var manager = managerObject.AddComponent<GameNetworkManager>();
-        manager.transport = transport;
+        manager.transport = latency;
         manager.playerPrefab = playerPrefab;
         manager.spawnPrefabs.AddRange(new[] { gemPrefab, matchStatePrefab, testCubePrefab });
         Set(manager, "testCubePrefab", testCubePrefab);
@@ -35,13 +37,18 @@ public static class MatchScene
         Set(manager, "gemPrefab", gemPrefab);
         Set(manager, "sessionParameters", Resources.Load<NetworkSessionParameters>("NetworkSessionParameters"));
         Set(manager, "voiceParameters", Resources.Load<VoiceParameters>("VoiceParameters"));
-        Set(manager, "voiceLocalSettings", Resources.Load<VoiceLocalSettings>("VoiceLocalSettings"));
+        // The player's own voice settings: VoiceLocalSettings.json in the data folder, over the shipped asset.
+        var voiceSettings = Resources.Load<VoiceLocalSettings>("VoiceLocalSettings");
+        string userVoiceSettings = System.IO.Path.Combine(Application.persistentDataPath, "VoiceLocalSettings.json");
+        if (System.IO.File.Exists(userVoiceSettings)) JsonUtility.FromJsonOverwrite(System.IO.File.ReadAllText(userVoiceSettings), voiceSettings);
+        Set(manager, "voiceLocalSettings", voiceSettings);
         Set(manager, "gemParameters", Resources.Load<MatchGemParameters>("MatchGemParameters"));
         managerObject.AddComponent<SessionAuthenticator>();
         managerObject.AddComponent<DevAutoStartHost>();
         managerObject.AddComponent<DebugPanel>();
         managerObject.AddComponent<CheatConsole>();
-        managerObject.AddComponent<SaveManager>();
+        var save = managerObject.AddComponent<SaveManager>();
+        if (Environment.GetEnvironmentVariable("STEAM_CLOUD") != null) Set(save, "providerKind", SaveProviderKind.SteamCloud);
         managerObject.AddComponent<InputRebindingManager>();
         managerObject.AddComponent<SceneLoader>();
         managerObject.AddComponent<SceneReadinessBarrier>();
@@ -124,7 +131,7 @@ public static class MatchScene
         Set(hut, "index", index);
         Set(hut, "spawnPoint", Child(root.transform, "Spawn", new Vector3(0, 1, 0)));
         var deposit = new GameObject("Deposit");
-        deposit.transform.SetParent(root.transform);
+        deposit.transform.SetParent(root.transform, false); // its box and the door turn with the hut
         deposit.transform.localPosition = new Vector3(0, 1.5f, -2);
         var depositPoint = deposit.AddComponent<HutDepositPoint>();
         Set(depositPoint, "size", new Vector3(4, 3, 3));
@@ -137,7 +144,7 @@ public static class MatchScene
         Set(hut, "smoke", smoke);
         var door = new GameObject("Door");
         door.SetActive(false);
-        door.transform.SetParent(root.transform);
+        door.transform.SetParent(root.transform, false);
         door.transform.localPosition = new Vector3(0, 0, 4);
         var hutDoor = door.AddComponent<HutDoor>();
         Set(hutDoor, "hut", hut);
@@ -165,6 +172,7 @@ public static class MatchScene
     {
         if (playerPrefab != null) return;
         testCubePrefab = Prefab("TestCube", typeof(NetworkIdentity), typeof(Renderer), typeof(NetworkTestCube));
+        testCubePrefab.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         matchStatePrefab = Prefab("MatchState", typeof(NetworkIdentity), typeof(MatchStateController));
         gemPrefab = Prefab("Gem", typeof(NetworkIdentity), typeof(NetworkGem));
         Transform gemVisual = Child(gemPrefab.transform, "Visual", Vector3.zero);
@@ -217,7 +225,9 @@ public static class MatchScene
         gate.SetActive(false);
         gate.transform.SetParent(track);
         gate.transform.localPosition = new Vector3(0, 1, distance);
-        gate.AddComponent<BoxCollider>().size = new Vector3(6, 2, 0.5f);
+        var collider = gate.AddComponent<BoxCollider>();
+        collider.size = new Vector3(6, 2, 0.5f);
+        collider.isTrigger = true; // what the gate's Reset sets in the editor
         Set(gate.AddComponent<MetricsTrackGate>(), "kind", kind);
         gate.SetActive(true);
     }
