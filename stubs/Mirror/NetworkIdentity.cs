@@ -126,21 +126,21 @@ namespace Mirror
         internal void DeserializeAll(byte[] data)
         {
             var reader = new BinaryReader(new MemoryStream(data ?? Array.Empty<byte>()));
-            foreach (Slot slot in Slots) Set(slot, Serializer.Read(reader, slot.field.FieldType), false);
+            foreach (Slot slot in Slots) Set(slot, Serializer.Read(reader, slot.field.FieldType));
         }
 
-        // Client: [ushort slot][value]... as collected by the server; hooks run for changed values.
+        // Client: [ushort slot][value]... as collected by the server; hooks run for changed values (on spawn too).
         internal void ApplyChanges(byte[] data)
         {
             var reader = new BinaryReader(new MemoryStream(data));
             while (reader.BaseStream.Position < data.Length)
             {
                 Slot slot = Slots[reader.ReadUInt16()];
-                Set(slot, Serializer.Read(reader, slot.field.FieldType), true);
+                Set(slot, Serializer.Read(reader, slot.field.FieldType));
             }
         }
 
-        static void Set(Slot slot, object value, bool hook)
+        static void Set(Slot slot, object value)
         {
             object old = slot.field.GetValue(slot.behaviour);
             if (old is ISyncList list)
@@ -149,7 +149,7 @@ namespace Mirror
                 return;
             }
             slot.field.SetValue(slot.behaviour, value);
-            if (hook && slot.hook != null && !Equals(old, value)) slot.hook.Invoke(slot.behaviour, new[] { old, value });
+            if (slot.hook != null && !Equals(old, value)) slot.hook.Invoke(slot.behaviour, new[] { old, value });
         }
 
         internal void ResetState()
