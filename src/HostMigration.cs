@@ -85,6 +85,8 @@ public class HostMigration
         candidateIndex = 0;
         candidateStartedAt = now;
         nextCandidate = 0;
+        // A lone player has no one to carry the match on with: no successor.
+        if (successors.TrueForAll(s => s.playerId == LocalPlayerId)) Fail("других игроков в партии не осталось");
     }
 
     public void Tick(double now)
