@@ -1,4 +1,3 @@
-using System;
 using Mirror;
 using UnityEngine;
 
@@ -131,25 +130,5 @@ public class HealthController : NetworkBehaviour
         {
             effectTimeLeft = TestEffectDuration;
         }
-    }
-
-    private void OnGUI()
-    {
-        if (!isOwned)
-        {
-            return;
-        }
-        string text = isAlive
-            ? FormattableString.Invariant($"Здоровье: {health:0}/{maxHealth:0}")
-            : "Вы погибли";
-        if (effectTimeLeft > 0f)
-        {
-            text += FormattableString.Invariant($", эффект ещё {effectTimeLeft:0.0} с");
-        }
-        if (godMode)
-        {
-            text += ", бог";
-        }
-        GUI.Label(new Rect(10f, Screen.height - 40f, 400f, 24f), text);
     }
 }

@@ -155,6 +155,12 @@ public class PlayerController : NetworkBehaviour
         }
     }
 
+    private void ProbeSurface()
+    {
+        SurfaceType surface = SurfaceProbe.Find(transform.position, transform, SoundLibrary.Active);
+        surfaceSpeedMultiplier = surface != null ? surface.SpeedMultiplier : 1f;
+    }
+
     private void FixedUpdate()
     {
         // Only the owner simulates; other copies follow the network.
@@ -162,6 +168,8 @@ public class PlayerController : NetworkBehaviour
         body.isKinematic = !owned || noclip;
         if (!owned || parameters == null)
         {
+            // Other copies still read the surface under them, which their footsteps scale by.
+            ProbeSurface();
             return;
         }
 
@@ -181,8 +189,7 @@ public class PlayerController : NetworkBehaviour
         if (grounded)
         {
             jumping = false;
-            SurfaceType surface = SurfaceProbe.Find(transform.position, transform, SoundLibrary.Active);
-            surfaceSpeedMultiplier = surface != null ? surface.SpeedMultiplier : 1f;
+            ProbeSurface();
         }
 
         Vector3 wish = Vector3.ClampMagnitude(transform.rotation * new Vector3(input.x, 0f, input.y), 1f);
