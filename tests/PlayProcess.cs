@@ -57,6 +57,7 @@ sealed class PlayProcess : IDisposable
     public void Dispose()
     {
         if (!process.HasExited) process.Kill(true);
+        process.WaitForExit(5000); // its port is free again for the next test
         process.Dispose();
     }
 }

@@ -243,7 +243,7 @@ namespace CyviNia.Voice
 
             // Recording restarts only when the device actually changes, so repeated settings
             // events do not interrupt capture.
-            if (chosen == device) return;
+            if (chosen != null && chosen == device) return;
 
             device?.StopRecording();
             device = chosen;
