@@ -10,7 +10,7 @@ public static class MatchScene
 {
     public const string Name = "Match";
     static readonly Vector3[] HutPlaces = { new Vector3(0, 0, 25), new Vector3(25, 0, 0), new Vector3(0, 0, -25), new Vector3(-25, 0, 0) };
-    static GameObject playerPrefab, gemPrefab, matchStatePrefab, testCubePrefab;
+    static GameObject playerPrefab, gemPrefab, matchStatePrefab, testCubePrefab, pooledCubePrefab;
 
     /// <summary>Builds the scene. The managers' object is kept across scene loads, so a reload builds the world only.</summary>
     public static void Build(int port)
@@ -80,7 +80,7 @@ public static class MatchScene
         new GameObject("PoolManager").AddComponent<PoolManager>();
         var smoke = new GameObject("PoolSmokeTest");
         smoke.SetActive(false);
-        Set(smoke.AddComponent<PoolSmokeTest>(), "cubePrefab", Prefab("PooledCube", typeof(Renderer)));
+        Set(smoke.AddComponent<PoolSmokeTest>(), "cubePrefab", pooledCubePrefab);
         Set(smoke.GetComponent<PoolSmokeTest>(), "batchSize", 20);
         smoke.SetActive(true);
 
@@ -171,6 +171,7 @@ public static class MatchScene
     static void BuildPrefabs()
     {
         if (playerPrefab != null) return;
+        pooledCubePrefab = Prefab("PooledCube", typeof(Renderer));
         testCubePrefab = Prefab("TestCube", typeof(NetworkIdentity), typeof(Renderer), typeof(NetworkTestCube));
         testCubePrefab.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard"));
         matchStatePrefab = Prefab("MatchState", typeof(NetworkIdentity), typeof(MatchStateController));
@@ -183,10 +184,6 @@ public static class MatchScene
             typeof(InventoryController), typeof(GemBagController), typeof(SoundRangeModifiers), typeof(PlayerFootsteps),
             typeof(PlayerLookVisual), typeof(PlayerVoice));
         Set(playerPrefab.GetComponent<PlayerController>(), "parameters", Resources.Load<PlayerParameters>("PlayerParameters"));
-        var capsule = playerPrefab.GetComponent<CapsuleCollider>();
-        capsule.height = 1.8f;
-        capsule.radius = 0.35f;
-        capsule.center = new Vector3(0, 0.9f, 0);
         playerPrefab.AddComponent<Renderer>();
         Transform head = Child(playerPrefab.transform, "Head", new Vector3(0, 1.6f, 0));
         head.gameObject.AddComponent<Renderer>();

@@ -10,7 +10,7 @@ public class SteamCloudSaveProvider : ISaveProvider
     public bool TryLoad(out SaveData data)
     {
         data = null;
-        byte[] bytes = SteamRemoteStorage.FileExists(FileName) ? SteamRemoteStorage.FileRead(FileName) : null;
+        byte[] bytes = SteamRemoteStorage.FileRead(FileName);
         return bytes != null && LocalFileSaveProvider.TryParse(Encoding.UTF8.GetString(bytes), "Steam Cloud/" + FileName, out data);
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Mirror's attributes: [SyncVar], [Command], [TargetRpc], [ClientRpc] (read by the weaver and
-// RemoteCalls), [Server] and [Client] (markers only).
+// RemoteCalls), [Server] (a marker only).
 using System;
 
 namespace Mirror
@@ -9,5 +9,4 @@ namespace Mirror
     [AttributeUsage(AttributeTargets.Method)] public sealed class TargetRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)] public sealed class ServerAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ClientAttribute : Attribute { }
 }

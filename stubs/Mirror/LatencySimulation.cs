@@ -11,6 +11,8 @@ namespace Mirror
         public Transport wrap;
         // Milliseconds added to everything sent.
         public float latency;
+        // Passed on to a wrapped TcpTransport when it starts.
+        public int timeout = 5000;
 
         // connectionId -1 is the client side.
         readonly List<(double due, int connectionId, byte[] data, int channelId)> queue = new List<(double, int, byte[], int)>();
@@ -23,6 +25,7 @@ namespace Mirror
 
         void Wire()
         {
+            if (wrap is TcpTransport tcp) tcp.timeout = timeout;
             wrap.OnServerConnected = (id, address) => OnServerConnected?.Invoke(id, address);
             wrap.OnServerDataReceived = (id, data, channel) => OnServerDataReceived?.Invoke(id, data, channel);
             wrap.OnServerDisconnected = id => OnServerDisconnected?.Invoke(id);

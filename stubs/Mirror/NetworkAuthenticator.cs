@@ -19,11 +19,8 @@ namespace Mirror
         public abstract void OnServerAuthenticate(NetworkConnectionToClient conn);
         public abstract void OnClientAuthenticate();
 
-        protected void ServerAccept(NetworkConnectionToClient conn)
-        {
-            conn.isAuthenticated = true;
-            OnServerAuthenticated?.Invoke(conn);
-        }
+        // The manager marks the connection authenticated.
+        protected void ServerAccept(NetworkConnectionToClient conn) => OnServerAuthenticated?.Invoke(conn);
 
         // Disconnects after what is already queued for the connection (a refusal message) has been sent.
         protected void ServerReject(NetworkConnectionToClient conn)
@@ -35,7 +32,6 @@ namespace Mirror
         protected void ClientAccept()
         {
             if (NetworkClient.connection == null) return;
-            NetworkClient.connection.isAuthenticated = true;
             OnClientAuthenticated?.Invoke();
         }
 

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -97,22 +98,10 @@ namespace Mirror
         static (FieldInfo field, MethodInfo hook)[] SyncFields(Type type)
         {
             if (syncFields.TryGetValue(type, out var found)) return found;
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            var list = new List<(FieldInfo, MethodInfo)>();
-            for (Type t = type; t != typeof(NetworkBehaviour); t = t.BaseType)
-            {
-                var level = new List<(FieldInfo, MethodInfo)>();
-                foreach (FieldInfo field in t.GetFields(flags))
-                {
-                    if (!field.IsDefined(typeof(SyncVarAttribute)) && !typeof(ISyncList).IsAssignableFrom(field.FieldType)) continue;
-                    string hookName = field.GetCustomAttribute<SyncVarAttribute>()?.hook;
-                    MethodInfo hook = null;
-                    for (Type h = type; hookName != null && hook == null && h != null; h = h.BaseType) hook = h.GetMethod(hookName, flags);
-                    level.Add((field, hook));
-                }
-                list.InsertRange(0, level);
-            }
-            return syncFields[type] = list.ToArray();
+            return syncFields[type] = Serializer.Fields(type)
+                .Where(f => f.IsDefined(typeof(SyncVarAttribute)) || typeof(ISyncList).IsAssignableFrom(f.FieldType))
+                .Select(f => (f, f.GetCustomAttribute<SyncVarAttribute>()?.hook is string hook ? RemoteCalls.Find(type, hook) : null))
+                .ToArray();
         }
 
         internal byte[] SerializeAll()

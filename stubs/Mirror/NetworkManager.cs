@@ -40,17 +40,6 @@ namespace Mirror
             if (NetworkServer.active) StopServer();
         }
 
-        public void StartServer()
-        {
-            if (NetworkServer.active)
-            {
-                Debug.LogWarning("[Mirror] The server is already running.");
-                return;
-            }
-            mode = NetworkManagerMode.ServerOnly;
-            SetupServer();
-        }
-
         public void StartClient()
         {
             if (NetworkClient.active || transport == null)

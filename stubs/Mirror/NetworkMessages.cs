@@ -222,7 +222,7 @@ namespace Mirror
         static Type ElementType(Type type) => type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
 
         // Instance fields, base class first, in declaration order.
-        static FieldInfo[] Fields(Type type)
+        internal static FieldInfo[] Fields(Type type)
         {
             if (fieldCache.TryGetValue(type, out FieldInfo[] fields)) return fields;
             var list = new List<FieldInfo>();

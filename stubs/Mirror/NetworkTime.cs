@@ -1,15 +1,12 @@
 // Stand-in for Mirror's NetworkTime and NetworkLoop: the round trip time from pings every two seconds, and
 // the player loop hooks that receive (EarlyUpdate) and send (PostLateUpdate).
-using System.Diagnostics;
 using UnityEngine;
 
 namespace Mirror
 {
     public static class NetworkTime
     {
-        static readonly Stopwatch clock = Stopwatch.StartNew();
-
-        internal static double Now => clock.Elapsed.TotalSeconds;
+        internal static double Now => Time.realtimeSinceStartupAsDouble;
         public static double rtt { get; internal set; }
     }
 

@@ -18,6 +18,8 @@ namespace Mirror
 
         public ushort port = 7777;
         public ushort Port { get => port; set => port = value; }
+        // Milliseconds a peer may stay silent before it is disconnected (NetworkTime's pings keep live ones talking).
+        public int timeout = 5000;
 
         sealed class Peer
         {
@@ -36,9 +38,9 @@ namespace Mirror
             Socket socket = null;
             try
             {
-                IPAddress ip = BindAddress(address);
-                socket = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                socket.Bind(new IPEndPoint(ip, port));
+                // Loopback only, whatever the address: the stand-in serves this machine alone.
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
                 socket.Listen(16);
             }
             catch (Exception e)
@@ -52,15 +54,6 @@ namespace Mirror
             return true;
         }
 
-        // A loopback name binds loopback only; any other address binds every interface.
-        static IPAddress BindAddress(string address)
-        {
-            if (string.IsNullOrEmpty(address)) return IPAddress.Loopback;
-            IPAddress[] ips = Dns.GetHostAddresses(address);
-            IPAddress ip = Array.Find(ips, a => a.AddressFamily == AddressFamily.InterNetwork) ?? ips[0];
-            return IPAddress.IsLoopback(ip) ? ip : IPAddress.Any;
-        }
-
         void Accept(Socket socket)
         {
             try
@@ -70,6 +63,7 @@ namespace Mirror
                     Socket s = socket.Accept();
                     s.NoDelay = true;
                     s.SendTimeout = 5000;
+                    s.ReceiveTimeout = timeout;
                     var peer = new Peer { socket = s };
                     int id = Interlocked.Increment(ref lastId);
                     IPAddress remote = ((IPEndPoint)s.RemoteEndPoint).Address;
@@ -166,7 +160,8 @@ namespace Mirror
                 {
                     IPAddress[] ips = Dns.GetHostAddresses(address);
                     error = TransportError.Refused;
-                    peer.socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true, SendTimeout = 5000 };
+                    if (!Array.TrueForAll(ips, IPAddress.IsLoopback)) throw new SocketException((int)SocketError.ConnectionRefused, "only loopback addresses are allowed");
+                    peer.socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true, SendTimeout = 5000, ReceiveTimeout = timeout };
                     peer.socket.Connect(ips, port);
                 }
                 catch (Exception e)

@@ -10,15 +10,20 @@ namespace Steamworks
 
         public static bool FileWrite(string name, byte[] data)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
-            File.WriteAllBytes(PathOf(name), data);
-            return true;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
+                File.WriteAllBytes(PathOf(name), data);
+                return true;
+            }
+            catch (IOException) { return false; }
+            catch (System.UnauthorizedAccessException) { return false; }
         }
 
         /// <summary>The file's bytes, or null when it is missing.</summary>
         public static byte[] FileRead(string name) => FileExists(name) ? File.ReadAllBytes(PathOf(name)) : null;
 
-        public static bool FileExists(string name) => File.Exists(PathOf(name));
+        private static bool FileExists(string name) => File.Exists(PathOf(name));
 
         public static bool FileDelete(string name)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.AnimationCurve and Keyframe: keys evaluated by linear interpolation.
+// Stand-in for Unity's UnityEngine.AnimationCurve and Keyframe: the keys, kept in time order.
 using System;
 using System.Collections.Generic;
 
@@ -23,19 +23,6 @@ namespace UnityEngine
             if (i < 0) i = keys.Count;
             keys.Insert(i, key);
             return i;
-        }
-
-        public float Evaluate(float time)
-        {
-            if (keys.Count == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Count; i++)
-                if (time <= keys[i].time)
-                {
-                    Keyframe a = keys[i - 1], b = keys[i];
-                    return a.value + (b.value - a.value) * (time - a.time) / (b.time - a.time);
-                }
-            return keys[keys.Count - 1].value;
         }
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !(o == null);
         public override bool Equals(object o) => o is Object other ? this == other : o is null && destroyed;
         public override int GetHashCode() => instanceId;
 
@@ -37,12 +36,10 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.keepOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, new Pose(position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, new Pose(position, rotation));
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, new Pose(position, rotation));
 
-        static T Clone<T>(T original, Transform parent, Pose? pose) where T : Object
+        static T Clone<T>(T original, Pose? pose) where T : Object
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
@@ -59,7 +56,6 @@ namespace UnityEngine
             foreach (var pair in map)
                 if (pair.Key is Component c && !(c is Transform)) Serial.CopyFields(c, pair.Value, map);
             root.name = src.name + "(Clone)";
-            root.transform.SetParent(parent, false);
             if (pose.HasValue) { root.transform.position = pose.Value.position; root.transform.rotation = pose.Value.rotation; }
             foreach (GameObject go in map.Values.OfType<GameObject>()) go.MakeLive();
             if (root.activeInHierarchy) PlayerLoop.Activate(root);

@@ -37,11 +37,8 @@ namespace UnityEngine
                 float ez = MathF.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z));
                 return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
             }
-            set => this = Euler(value);
         }
         static float Wrap(float a) => a < 0f ? a + 360f : a;
-
-        Quaternion Normalized() { float m = MathF.Sqrt(x * x + y * y + z * z + w * w); return m > 0f ? new Quaternion(x / m, y / m, z / m, w / m) : identity; }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,

@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
 }
 
 namespace UnityEngine
@@ -32,17 +32,16 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
     }
 
+    // Nothing is drawn, so the values set are not kept.
     public sealed class MaterialPropertyBlock
     {
-        readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public void SetColor(int nameID, Color value) { }
     }
 
     public class Renderer : Component
     {
         Material m_Material;
         [System.NonSerialized] bool m_Instanced;
-        MaterialPropertyBlock block;
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -59,7 +58,7 @@ namespace UnityEngine
             set { m_Material = value; m_Instanced = true; }
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public class LineRenderer : Renderer
@@ -80,7 +79,6 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
         internal bool emissionEnabled = true;
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
 
         public struct EmissionModule
         {

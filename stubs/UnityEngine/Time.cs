@@ -17,7 +17,7 @@ namespace UnityEngine
         public static float deltaTime => inFixed ? fixedDeltaTime : frameDelta;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static int frameCount { get; private set; }
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
 

@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Custom }
 
     public enum AudioSourceCurveType { CustomRolloff }
 
@@ -23,18 +23,14 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples) => true;
     }
 
-    public class AudioBehaviour : Behaviour
+    public class AudioListener : Behaviour
     {
     }
 
-    public class AudioListener : AudioBehaviour
-    {
-    }
-
-    public class AudioSource : AudioBehaviour
+    public class AudioSource : Behaviour
     {
         bool playing;
-        float startedAt, oneShotUntil;
+        float startedAt;
 
         public AudioClip clip { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -50,8 +46,7 @@ namespace UnityEngine
         public float spread { get; set; }
 
         // True for the clip's length divided by pitch after Play (until Stop when looping).
-        public bool isPlaying => Time.time < oneShotUntil
-            || (playing && clip != null && (loop || Time.time - startedAt < clip.length / Math.Max(Math.Abs(pitch), 0.01f)));
+        public bool isPlaying => playing && clip != null && (loop || Time.time - startedAt < clip.length / Math.Max(Math.Abs(pitch), 0.01f));
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
 
@@ -62,14 +57,7 @@ namespace UnityEngine
             Log(clip, volume);
         }
 
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
-        {
-            if (oneShot == null) return;
-            oneShotUntil = Math.Max(oneShotUntil, Time.time + oneShot.length / Math.Max(Math.Abs(pitch), 0.01f));
-            Log(oneShot, volume * volumeScale);
-        }
-
-        public void Stop() { playing = false; oneShotUntil = 0f; }
+        public void Stop() => playing = false;
 
         void Log(AudioClip played, float v)
         {

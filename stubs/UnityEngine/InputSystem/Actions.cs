@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public struct InputBinding
     {
@@ -25,13 +25,11 @@ namespace UnityEngine.InputSystem
 
         public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
-            this.name = name;
-            this.type = type;
+            this.name = name; // the type is not kept: every action reads the same way
             if (binding != null) AddBinding(binding);
         }
 
         public string name { get; }
-        public InputActionType type { get; }
         public IReadOnlyList<InputBinding> bindings => bindingList;
         public bool enabled { get; private set; }
         internal string fullName => map != null ? map.name + "/" + name : name;

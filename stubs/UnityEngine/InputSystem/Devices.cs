@@ -33,14 +33,9 @@ namespace UnityEngine.InputSystem
         internal override void Advance() { previous = current; current = target || latched; latched = false; }
     }
 
-    public class KeyControl : ButtonControl
-    {
-    }
-
     public class Vector2Control : InputControl
     {
         internal Vector2 value, previous, pending;
-        public Vector2 ReadValue() => value;
         internal override void Advance() { previous = value; value = pending; pending = Vector2.zero; }
     }
 
@@ -86,7 +81,7 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard : InputDevice
     {
-        readonly KeyControl[] keys = new KeyControl[Enum.GetValues(typeof(Key)).Length];
+        readonly ButtonControl[] keys = new ButtonControl[Enum.GetValues(typeof(Key)).Length];
 
         public static Keyboard current { get; } = new Keyboard();
 
@@ -99,19 +94,19 @@ namespace UnityEngine.InputSystem
                 string controlName = n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1);
                 string display = n.Length == 1 || n.StartsWith("Digit") ? controlName.ToUpperInvariant()
                     : System.Text.RegularExpressions.Regex.Replace(n, "(?<=[a-z])(?=[A-Z0-9])", " ");
-                keys[(int)k] = Add(new KeyControl(), controlName, display);
+                keys[(int)k] = Add(new ButtonControl(), controlName, display);
             }
         }
 
-        public KeyControl this[Key key] => keys[(int)key];
-        internal IEnumerable<KeyControl> allKeys { get { for (int i = 1; i < keys.Length; i++) yield return keys[i]; } }
+        public ButtonControl this[Key key] => keys[(int)key];
+        internal IEnumerable<ButtonControl> allKeys { get { for (int i = 1; i < keys.Length; i++) yield return keys[i]; } }
 
         // Stand-in only: the start program holds keys down and lets them go.
         public void SetKeyDown(Key key, bool down) => keys[(int)key].Set(down);
 
-        public KeyControl hKey => this[Key.H];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl backquoteKey => this[Key.Backquote];
+        public ButtonControl hKey => this[Key.H];
+        public ButtonControl enterKey => this[Key.Enter];
+        public ButtonControl backquoteKey => this[Key.Backquote];
     }
 
     public class Mouse : InputDevice

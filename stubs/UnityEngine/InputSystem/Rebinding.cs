@@ -87,7 +87,7 @@ namespace UnityEngine.InputSystem
             {
                 foreach (RebindingOperation op in running.ToArray())
                 {
-                    KeyControl key = Keyboard.current.allKeys.FirstOrDefault(k => k.wasPressedThisFrame && !op.Excludes(k));
+                    ButtonControl key = Keyboard.current.allKeys.FirstOrDefault(k => k.wasPressedThisFrame && !op.Excludes(k));
                     if (key == null) continue;
                     running.Remove(op);
                     op.action.ApplyBindingOverride(op.bindingIndex, "<Keyboard>/" + key.name);
@@ -95,7 +95,7 @@ namespace UnityEngine.InputSystem
                 }
             }
 
-            bool Excludes(KeyControl key) => excluded.Any(path =>
+            bool Excludes(ButtonControl key) => excluded.Any(path =>
             {
                 string[] parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
                 return string.Equals(parts[0].Trim('<', '>'), "Keyboard", StringComparison.OrdinalIgnoreCase)

@@ -9,7 +9,6 @@ namespace UnityEngine
 
         public Collider() { all.Add(this); }
 
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => ComputeBounds();
@@ -35,19 +34,18 @@ namespace UnityEngine
             return b;
         }
 
-        // Enabled colliders of active scene objects; destroyed ones are dropped.
+        // Colliders of active scene objects; destroyed ones are dropped.
         internal static List<Collider> Live()
         {
             all.RemoveAll(c => c == null);
-            return all.FindAll(c => c.enabled && c.gameObject.activeInHierarchy && !c.gameObject.isPrefabAsset);
+            return all.FindAll(c => c.gameObject.activeInHierarchy && !c.gameObject.isPrefabAsset);
         }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        protected override Bounds ComputeBounds() => WorldBox(center, size);
+        protected override Bounds ComputeBounds() => WorldBox(Vector3.zero, size);
     }
 
     public class CapsuleCollider : Collider

@@ -15,7 +15,7 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public bool isKinematic { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 position => transform.position;
 
         internal static List<Rigidbody> Live()
         {
