@@ -1,5 +1,5 @@
-// The start: does Unity's part for the game's scripts. Builds the match scene in code, runs the player loop at
-// about 60 frames a second and reads stdin: `!` lines stand for the keyboard, mouse and screen, every other line
+// The start: does Unity's part for the game's scripts. Builds the match scene in code, runs the player loop at the
+// pace of the frame-rate settings (vSync: a 60 Hz display) and reads stdin: `!` lines stand for the keyboard, mouse and screen, every other line
 // is typed into the cheat console. End of input quits through Application.Quit.
 using System;
 using System.Collections.Concurrent;
@@ -31,7 +31,10 @@ public static class Program
             last = now;
             PlayerLoop.RunFrame(delta);
             script.Step(delta);
-            double sleep = 1.0 / 60 - (clock.Elapsed.TotalSeconds - now);
+            // As Unity: vSync follows a 60 Hz display, else targetFrameRate paces the frames; -1 runs them as they come.
+            double frame = QualitySettings.vSyncCount > 0 ? QualitySettings.vSyncCount / 60.0
+                : Application.targetFrameRate > 0 ? 1.0 / Application.targetFrameRate : 0;
+            double sleep = frame - (clock.Elapsed.TotalSeconds - now);
             if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
         }
         return 0;
@@ -58,18 +61,22 @@ public sealed class StdinScript
 
     public void Step(float delta)
     {
+        bool released = false;
         foreach (Key key in new List<Key>(held.Keys))
         {
             held[key] -= delta;
             if (held[key] > 0) continue;
             held.Remove(key);
             Keyboard.current.SetKeyDown(key, false);
+            released = true;
         }
         if (waiting > 0)
         {
             waiting -= delta;
             return;
         }
+        // A key let go stays up for a frame, so that the next line's press of it is a press of its own.
+        if (released) return;
         if (lines.TryTake(out string line)) Run(line.Trim());
         else if (lines.IsCompleted && held.Count == 0) Application.Quit();
     }

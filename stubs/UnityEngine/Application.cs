@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Application, Screen and QualitySettings: data folder, version, quit, URL,
-// a fixed 1920x1080 screen; frame-rate settings are held only (the start paces the frames).
+// a fixed 1920x1080 screen; frame-rate settings are held (the start paces the frames by them).
 using System;
 using System.IO;
 using System.Linq;
