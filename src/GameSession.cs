@@ -182,12 +182,13 @@ public class GameSession
         else
         {
             bool wasDead = !player.isAlive;
+            // The character goes to its connection first, so that the respawn teleport reaches its owner.
+            World.Sync(State);
             // A player who comes back dead is revived at once rather than waiting for the respawn
             // logic.
             if (wasDead) RespawnPlayer(player);
             Log.Record(MatchEventType.PlayerReconnected, State, player,
                 $"{(wasDead ? "был убит, возрождён" : "жив")}, здоровье {player.health:0}, энергия {player.energy:0.0}, в карманах {player.pockets.Count}, гемов {player.gemBag.Count}, адрес {address}");
-            World.Sync(State);
             // Остальные клиенты должны узнать, что этот игрок снова на сервере.
             SnapshotRequested?.Invoke("переподключение");
         }

@@ -150,23 +150,32 @@ public class NetworkTests
     }
 
     [Fact]
-    public void Player_who_left_keeps_the_character_and_gets_it_back_as_returning()
+    public void Player_who_died_and_left_keeps_the_character_and_gets_it_back_revived_at_the_hut()
     {
         using PlayProcess host = Host(7803);
         using PlayProcess client = Offline(7803);
         Join(client, host);
+        client.Send("hut.claim 1");
+        client.Send("player.teleport 10 0.1 13");
+        client.Send("player.kill");
+        host.WaitFor("[Match] PlayerDied: Player 2");
         client.Send("net.disconnect");
-        Assert.Contains("персонаж остался на (5.00", host.WaitFor("[Match] PlayerDisconnected: Player 2"));
+        Assert.Contains("персонаж остался на (10.00", host.WaitFor("[Match] PlayerDisconnected: Player 2"));
         host.Send("session.players");
-        Assert.Contains(": не в сети, 100 HP", host.WaitFor("[Cheat] #1 Player 2"));
+        Assert.Contains(": не в сети, мёртв", host.WaitFor("[Cheat] #1 Player 2"));
 
         Join(client, host, joined: 3);
-        host.WaitFor("[Match] PlayerReconnected: Player 2");
+        Assert.Contains("был убит, возрождён", host.WaitFor("[Match] PlayerReconnected: Player 2"));
         Assert.Single(Regex.Matches(host.Output, "PlayerJoined: Player 2"));
+        client.WaitFor("[Player] Телепорт в (25.00, 1.00, 0.00)");
+        client.Send("!wait 2");
         client.Send("!press F3");
         client.Send("!wait 0.5");
         client.Send("!screen");
         client.WaitFor("#1 Player 2 (вы) — в игре");
+        host.Send("session.players");
+        string listed = WaitForCount(host, "[Cheat] #1 Player 2", 2).Split('\n').Last(l => l.Contains("[Cheat] #1 Player 2"));
+        Assert.Matches(@"в игре, 100 HP, .* позиция \(25\.00, [\d.]+, 0\.00\)", listed);
     }
 
     [Fact]
