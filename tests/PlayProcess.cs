@@ -54,6 +54,9 @@ sealed class PlayProcess : IDisposable
 
     public void Kill() => process.Kill(true);
 
+    /// <summary>Stops the process without ending it (SIGSTOP): its sockets stay open and silent.</summary>
+    public void Freeze() => Process.Start("kill", $"-STOP {process.Id}").WaitForExit();
+
     public void Dispose()
     {
         if (!process.HasExited) process.Kill(true);

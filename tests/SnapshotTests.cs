@@ -123,11 +123,12 @@ public class SnapshotProcessTests
         Migrate(7813, host => host.Kill(), "потеря связи с хостом");
 
     [Fact]
-    public void Lone_client_whose_host_dies_shows_the_failed_status_until_OK()
+    public void Lone_client_whose_host_stops_answering_names_the_timeout_and_shows_the_failed_status_until_OK()
     {
         using PlayProcess host = Host(7814);
         using PlayProcess client = Join(host, 7814, 2)[0];
-        host.Kill();
+        host.Freeze();
+        client.WaitFor("потеря связи с хостом (Timeout: nothing received for 5000 ms)", 15);
         Screen(client, "Партию не удалось продолжить: других игроков в партии не осталось");
         client.Send("!click OK");
         Thread.Sleep(300);

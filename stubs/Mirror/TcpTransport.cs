@@ -5,6 +5,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -74,7 +75,7 @@ namespace Mirror
                         peers[id] = peer;
                         OnServerConnected?.Invoke(id, address);
                     });
-                    Run(() => Read(peer, (data, channel) => OnServerDataReceived?.Invoke(id, data, channel), () =>
+                    Run(() => Read(peer, (data, channel) => OnServerDataReceived?.Invoke(id, data, channel), _ =>
                     {
                         peers.Remove(id);
                         OnServerDisconnected?.Invoke(id);
@@ -84,8 +85,10 @@ namespace Mirror
             catch (Exception) { } // the listener was closed
         }
 
-        void Read(Peer peer, Action<byte[], int> onData, Action onClosed)
+        // onClosed gets whether the other side stayed silent past the receive timeout.
+        void Read(Peer peer, Action<byte[], int> onData, Action<bool> onClosed)
         {
+            bool timedOut = false;
             try
             {
                 using var stream = new NetworkStream(peer.socket, false);
@@ -101,13 +104,14 @@ namespace Mirror
                     events.Enqueue(() => { if (!peer.closed) onData(data, channel); });
                 }
             }
+            catch (IOException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut }) { timedOut = true; }
             catch (Exception) { } // closed by the other side or by us
             peer.socket.Dispose();
             events.Enqueue(() =>
             {
                 if (peer.closed) return;
                 peer.closed = true;
-                onClosed();
+                onClosed(timedOut);
             });
         }
 
@@ -179,9 +183,11 @@ namespace Mirror
                 }
                 if (peer.closed) { peer.socket.Dispose(); return; }
                 events.Enqueue(() => { if (client == peer && !peer.closed) OnClientConnected?.Invoke(); });
-                Read(peer, (data, channel) => OnClientDataReceived?.Invoke(data, channel), () =>
+                Read(peer, (data, channel) => OnClientDataReceived?.Invoke(data, channel), timedOut =>
                 {
-                    if (client == peer) OnClientDisconnected?.Invoke();
+                    if (client != peer) return;
+                    if (timedOut) OnClientError?.Invoke(TransportError.Timeout, $"nothing received for {timeout} ms");
+                    OnClientDisconnected?.Invoke();
                 });
             });
         }

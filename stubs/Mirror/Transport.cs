@@ -11,7 +11,7 @@ namespace Mirror
         public const int Unreliable = 1;
     }
 
-    public enum TransportError { DnsResolve, Refused }
+    public enum TransportError { DnsResolve, Refused, Timeout }
 
     public interface PortTransport
     {
