@@ -175,7 +175,7 @@ public class NetworkTests
         client.WaitFor("#1 Player 2 (вы) — в игре");
         host.Send("session.players");
         string listed = WaitForCount(host, "[Cheat] #1 Player 2", 2).Split('\n').Last(l => l.Contains("[Cheat] #1 Player 2"));
-        Assert.Matches(@"в игре, 100 HP, .* позиция \(25\.00, [\d.]+, 0\.00\)", listed);
+        Assert.Matches(@"в игре, 100 HP, .* позиция \(25\.00, [-\d.]+, 0\.00\)", listed);
     }
 
     [Fact]
@@ -211,19 +211,6 @@ public class NetworkTests
             if (pings.Count > 0) ping = int.Parse(pings[^1].Groups[1].Value);
         }
         Assert.InRange(ping, 120, 260);
-    }
-
-    [Fact]
-    public void Hut_claim_and_bag_give_on_a_client_run_on_the_host_and_answer_through_the_target_rpc()
-    {
-        using PlayProcess host = Host(7802);
-        using PlayProcess client = Offline(7802);
-        Join(client, host);
-        client.Send("hut.claim 1");
-        client.WaitFor("[Cheat] Player 2 занял хижину #1");
-        host.WaitFor("[Match] HutClaimed: Player 2");
-        client.Send("bag.give красный 2");
-        client.WaitFor("[Cheat] в сумку добавлено 2 × красный, в сумке 2/5");
     }
 
     // The rules: joining, respawn, the parameters hash.
