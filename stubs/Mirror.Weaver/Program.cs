@@ -1,4 +1,4 @@
-// Stand-in for Mirror's weaver: moves each [Command]/[TargetRpc]/[ClientRpc] body into UserCode_<name>
+// Stand-in for Mirror's weaver: moves each [Command]/[TargetRpc] body into UserCode_<name>
 // and makes the method hand its boxed arguments to Mirror.RemoteCalls. Usage: Mirror.Weaver <Game.dll>
 using System;
 using System.IO;
@@ -37,7 +37,7 @@ static class Program
                 foreach (MethodDefinition method in type.Methods.ToList())
                 {
                     CustomAttribute attribute = method.CustomAttributes.FirstOrDefault(a => a.AttributeType.Namespace == "Mirror"
-                        && a.AttributeType.Name is "CommandAttribute" or "TargetRpcAttribute" or "ClientRpcAttribute");
+                        && a.AttributeType.Name is "CommandAttribute" or "TargetRpcAttribute");
                     if (attribute == null) continue;
                     if (method.IsStatic || !method.HasBody || method.ReturnType.MetadataType != MetadataType.Void || method.HasGenericParameters || method.Parameters.Any(p => p.ParameterType.IsByReference))
                     {

@@ -64,7 +64,6 @@ namespace Mirror
             mode = NetworkManagerMode.Host;
             if (!SetupServer()) return;
             NetworkClient.ConnectHost();
-            OnStartHost();
             SetupClient();
             NetworkServer.AddConnection(new LocalConnectionToClient());
             OnClientConnectInternal();
@@ -133,7 +132,6 @@ namespace Mirror
 
         public void StopHost()
         {
-            OnStopHost();
             StopClient();
             StopServer();
         }
@@ -164,8 +162,6 @@ namespace Mirror
         public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
-        public virtual void OnStartHost() { }
-        public virtual void OnStopHost() { }
         public virtual void OnServerConnect(NetworkConnectionToClient conn) { }
         public virtual void OnServerReady(NetworkConnectionToClient conn) => NetworkServer.SetClientReady(conn);
 
