@@ -20,10 +20,7 @@ public class HealthController : NetworkBehaviour
     [SyncVar] private float effectTimeLeft;
 
     public float MaxHealth => maxHealth;
-    public float Health => health;
-    public bool IsAlive => isAlive;
     public bool IsGodMode => godMode;
-    public float EffectTimeLeft => effectTimeLeft;
 
     private static GameSession Session => (NetworkManager.singleton as GameNetworkManager)?.Session;
 

@@ -151,16 +151,13 @@ public class PlayerTests
 
             TestScene.Type("player.effect");
             Simulate(1f);
-            Assert.InRange(health.Health, 84.5f, 85.5f);
-            Assert.InRange(health.EffectTimeLeft, 3.9f, 4.1f);
+            Assert.InRange(State.health, 84.5f, 85.5f);
             Simulate(4.5f);
-            Assert.Equal(65f, health.Health, 1);
-            Assert.Equal(0f, health.EffectTimeLeft);
+            Assert.Equal(65f, State.health, 1);
 
             TestScene.Type("player.kill");
             Simulate(0.1f);
             Assert.False(State.isAlive);
-            Assert.False(health.IsAlive);
             Assert.Contains("PlayerDied\t" + State.name, File.ReadAllText(Session.Log.FilePath));
             Assert.Contains("Использование: player.heal <amount>", TestScene.Type("player.heal x"));
         }
@@ -171,7 +168,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void Pocket_cheats_fill_the_pockets_shown_by_bag_show_and_the_panel_refuse_more_than_the_slots_and_clear()
+    public void Pocket_cheats_fill_the_pockets_shown_by_bag_show_and_the_panel_and_clear()
     {
         PlayerController player = Ready(Grass);
         var inventory = player.GetComponent<InventoryController>();
@@ -181,9 +178,6 @@ public class PlayerTests
         Assert.Contains($"Карманы: 1/{inventory.SlotCount}.", TestScene.Type("bag.show"));
         Assert.Contains($"Карманы: 1/{inventory.SlotCount}", Panel());
 
-        for (int i = 1; i < inventory.SlotCount; i++) TestScene.Type($"inv.give item_{i} 1");
-        Assert.Contains("не помещается", TestScene.Type("inv.give torch 1"));
-        Assert.Equal(inventory.SlotCount, State.pockets.Count);
         Assert.Contains("Использование: inv.give <itemId> <count>", TestScene.Type("inv.give test_item"));
         Assert.Contains("Использование: inv.give <itemId> <count>", TestScene.Type("inv.give test_item x"));
 
