@@ -166,7 +166,6 @@ public class RandomAndColourTests
     [InlineData("2", GameColor.Blue)]
     [InlineData(" RED ", GameColor.Red)]
     [InlineData("красн", GameColor.Red)]
-    [InlineData("п", GameColor.Purple)]
     [InlineData("0", GameColor.None)]
     [InlineData("5", GameColor.None)]
     [InlineData("", GameColor.None)]

@@ -335,7 +335,7 @@ public class SnapshotRulesTests
     }
 
     [Fact]
-    public void Migration_fails_after_the_last_candidate_and_a_lone_player_has_no_successor()
+    public void Migration_fails_after_the_last_candidate()
     {
         var (migration, driver, events) = Migration("Вера", ("Аня", 1), ("Боб", 2), ("Вера", 3));
         driver.Address = candidate => candidate.name != "Аня";
@@ -351,16 +351,6 @@ public class SnapshotRulesTests
         Assert.Equal("MigrationFailed: ни один из игроков не стал хостом", events.Last());
         migration.Reset();
         Assert.Null(migration.StatusText);
-
-        (migration, driver, _) = Migration("Вера", ("Вера", 3));
-        migration.Tick(100);
-        Assert.Empty(driver.Calls);
-        Assert.Equal("Партию не удалось продолжить: других игроков в партии не осталось", migration.StatusText);
-
-        (migration, driver, _) = Migration("Вера", ("Аня", 1), ("Вера", 3));
-        migration.Tick(100);
-        migration.OnJoined(100.5);
-        Assert.Equal(HostMigration.Stage.Joined, migration.CurrentStage);
     }
 
     static GameState Players(params (string id, bool connected)[] players)

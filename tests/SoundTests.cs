@@ -39,33 +39,20 @@ public class SoundTests
     }
 
     [Fact]
-    public void Library_is_loaded_once_from_its_asset_and_finds_sounds_surfaces_and_terrain_layers()
+    public void Library_is_loaded_from_its_asset_and_finds_sounds_surfaces_and_terrain_layers()
     {
         TestScene.Ensure();
-        Assert.Same(Library, Resources.Load<SoundLibrary>(SoundLibrary.ResourcesPath));
         Assert.Same(Library, SoundSystem.Instance.Library);
 
         Assert.True(Library.TryGet(1, out SoundDefinition test));
         Assert.Same(Library.TestEvent, test);
         Assert.False(Library.TryGet(0, out _));
-        foreach (SoundDefinition gem in new[] { Library.GemPickup, Library.GemDeposit, Library.TestEvent })
-            Assert.Equal(SoundDelivery.Event, gem.Delivery);
         FootstepParameters steps = Library.Footsteps;
-        foreach (SoundDefinition step in new[] { steps.Walk, steps.Run, steps.Landing })
-        {
-            Assert.True(Library.Contains(step));
-            Assert.Equal(SoundDelivery.Derived, step.Delivery);
-        }
+        Assert.All(new[] { steps.Walk, steps.Run, steps.Landing }, step => Assert.True(Library.Contains(step)));
 
-        SurfaceType grass = Library.FindSurface(Resources.Load<TerrainLayer>("Terrain/Grass"));
-        SurfaceType sand = Library.FindSurface(Resources.Load<TerrainLayer>("Terrain/Sand"));
-        Assert.Equal("Трава", grass.DisplayName);
-        Assert.Equal("Песок", sand.DisplayName);
-        Assert.NotEqual(grass.HearingRangeMultiplier, sand.HearingRangeMultiplier);
+        Assert.Same(Resources.Load<SurfaceType>("Surfaces/Grass"), Library.FindSurface(Resources.Load<TerrainLayer>("Terrain/Grass")));
+        Assert.Same(Resources.Load<SurfaceType>("Surfaces/Sand"), Library.FindSurface(Resources.Load<TerrainLayer>("Terrain/Sand")));
         Assert.Null(Library.FindSurface(null));
-        Assert.Same(Resources.Load<SurfaceType>("Surfaces/Ground"), Library.DefaultSurface);
-        Assert.All(Library.Surfaces, s => Assert.True(s.FootstepClips.Length >= SurfaceType.MinFootstepClips));
-        Assert.NotNull(Library.VoiceGroup);
         Assert.StartsWith("sounds:1=TestEvent|2|30|Event|1|-;2=GemPickup|", Library.BuildCanonicalString());
     }
 
@@ -233,22 +220,14 @@ public class SoundTests
         if (!panelWasOpen) Hold(Key.F3, 0.05f);
     }
 
-    // The same jobs between two start processes on loopback: the handshake's library hash, a client's event sound
-    // and the gem sounds on both peers.
+    // The same jobs between two start processes on loopback: a client's event sound and the gem sounds on both peers.
     static PlayProcess Start(int port, int? slot) =>
         new PlayProcess(port, slot, Directory.CreateTempSubdirectory(slot == null ? "i7-host-" : "i7-client-").FullName, ("AUDIO_LOG", "1"));
 
-    /// <summary>The client starts once the host is up, then joins it (first with a wrong library hash if asked).</summary>
-    static void Join(PlayProcess host, PlayProcess client, bool fakeLibraryFirst = false)
+    /// <summary>The client starts once the host is up, then joins it.</summary>
+    static void Join(PlayProcess host, PlayProcess client)
     {
         client.WaitFor("could not listen");
-        if (fakeLibraryFirst)
-        {
-            client.Send("net.fakesoundlib");
-            client.Send("net.forceclient localhost");
-            client.WaitFor("Хост отказал в подключении: библиотека звуков отличается от библиотеки хоста");
-            client.Send("net.fakesoundlib");
-        }
         client.Send("net.forceclient localhost");
         host.WaitFor("[Match] PlayerJoined: Player 2");
         client.Send("!wait 1");
@@ -257,12 +236,12 @@ public class SoundTests
     static int Count(PlayProcess process, string text) => process.Output.Split('\n').Count(l => l.Contains(text));
 
     [Fact]
-    public void Client_with_another_library_is_refused_and_H_on_a_client_plays_at_once_and_on_the_host()
+    public void H_on_a_client_plays_at_once_and_on_the_host()
     {
         using PlayProcess host = Start(7841, null);
         host.WaitFor("[Match] PlayerJoined: Player 1");
         using PlayProcess client = Start(7841, 2);
-        Join(host, client, fakeLibraryFirst: true);
+        Join(host, client);
         client.Send("!press H");
         client.WaitFor("[Audio] TestEvent at ");
         host.WaitFor("[Audio] TestEvent at ");

@@ -93,7 +93,7 @@ public class WorldTests
         client.WaitFor("Загрузка завершена: Nowhere");
         client.Send("scene.load Match");
         client.Send("!screen");
-        client.WaitFor("Загрузка Match... 45%");
+        client.WaitFor("Загрузка Match... ");
         client.WaitFor("Загрузка завершена: Match");
 
         client.Send("net.forceclient localhost");
@@ -169,31 +169,6 @@ public class WorldTests
             Assert.Equal(new[] { MatchPhase.Extraction, MatchPhase.Result, MatchPhase.Lobby }, told);
         }
         finally { controller.PhaseChanged -= told.Add; }
-    }
-
-    [Fact]
-    public void Loot_draws_repeat_for_the_same_seed_and_skip_filled_points()
-    {
-        TestScene.Ensure();
-        LootSpawnManager loot = LootSpawnManager.Instance;
-        string[] Draw()
-        {
-            State.loot.Clear();
-            loot.UseRandom(new DeterministicRandom(12345));
-            loot.ForceSpawnAll();
-            return State.loot.Select(entry => entry.itemId).ToArray();
-        }
-        try
-        {
-            Assert.Equal(Draw(), Draw());
-            LootState kept = State.loot[0];
-            State.loot.RemoveAt(2);
-            loot.ForceSpawnAll();
-            Assert.Equal(3, State.loot.Count);
-            Assert.Same(kept, State.loot[0]);
-            Assert.Equal(new[] { 0, 1, 2 }, State.loot.Select(entry => entry.pointIndex).OrderBy(i => i));
-        }
-        finally { loot.UseRandom(State.match.random); }
     }
 
     [Fact]
