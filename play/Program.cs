@@ -1,6 +1,6 @@
 // The start: does Unity's part for the game's scripts. Builds the match scene in code, runs the player loop at the
-// pace of the frame-rate settings (vSync: a 60 Hz display) and reads stdin: `!` lines stand for the keyboard, mouse and screen, every other line
-// is typed into the cheat console. End of input quits through Application.Quit.
+// pace of the frame-rate settings (vSync: a 60 Hz display) and reads stdin: `!` lines stand for the keyboard, mouse
+// and screen, every other line is typed into the cheat console. End of input quits through Application.Quit.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
