@@ -53,12 +53,11 @@ public class SceneLoader : MonoBehaviour
     /// <summary>Загружает сцену и сообщает о прогрессе. onComplete вызывается по готовности.</summary>
     public void LoadScene(string sceneName, System.Action onComplete = null)
     {
-        // Only one load runs at a time; a second request is dropped, not queued, so its onComplete
-        // never runs and a server request arriving now gets no ready reply.
+        // Only one load runs at a time; a request made meanwhile waits for it, so a server request
+        // arriving now still gets its ready reply.
         if (isLoading)
         {
-            Debug.LogWarning($"[Scene] Уже идёт загрузка {loadingSceneName} — запрос на {sceneName} проигнорирован.");
-            return;
+            Debug.LogWarning($"[Scene] Уже идёт загрузка {loadingSceneName} — {sceneName} загрузится после неё.");
         }
 
         StartCoroutine(LoadRoutine(sceneName, onComplete));
@@ -66,6 +65,7 @@ public class SceneLoader : MonoBehaviour
 
     private IEnumerator LoadRoutine(string sceneName, System.Action onComplete)
     {
+        while (isLoading) yield return null;
         isLoading = true;
         loadingSceneName = sceneName;
         progress = 0f;

@@ -77,13 +77,16 @@ public class SceneReadinessBarrier : MonoBehaviour
             return;
         }
 
-        readyConnections.Add(conn.connectionId);
+        // A repeated confirmation is not counted again.
+        if (!readyConnections.Add(conn.connectionId)) return;
         Debug.Log($"[Scene] Готов: connectionId={conn.connectionId} ({readyConnections.Count}/{NetworkServer.connections.Count})");
         CheckCompletion();
     }
 
     private void CheckCompletion()
     {
+        // A client that confirmed and then left no longer counts.
+        readyConnections.RemoveWhere(id => !NetworkServer.connections.ContainsKey(id));
         // Готово, когда подтверждений не меньше, чем подключений.
         if (readyConnections.Count < NetworkServer.connections.Count) return;
 
@@ -95,8 +98,6 @@ public class SceneReadinessBarrier : MonoBehaviour
         }
 
         Debug.Log($"[Scene] Все клиенты готовы к '{expectedSceneName}'.");
-        // Each late confirmation after completion calls CheckCompletion again, so this event can
-        // fire more than once per scene.
         OnAllClientsReady?.Invoke();
     }
 
@@ -111,6 +112,9 @@ public class SceneReadinessBarrier : MonoBehaviour
             // Time.deltaTime is scaled, so a timeScale of 0 stops the timeout from ever expiring.
             elapsed += Time.deltaTime;
             yield return null;
+            // A client that leaves unready completes the set without a new confirmation.
+            CheckCompletion();
+            if (waitRoutine == null) yield break;
         }
 
         // Таймаут: кто не успел — явно разрываем соединение, а не оставляем "подвешенным".

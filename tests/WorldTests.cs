@@ -102,6 +102,23 @@ public class WorldTests
         host.WaitFor("Все клиенты готовы к 'Match'");
         Assert.Contains("Отправлено подтверждение готовности: Match", client.WaitFor("подтверждение готовности"));
         Assert.Contains("(2/2)", host.Output);
+
+        // A request made during a load is loaded after it.
+        host.Send("scene.load Match");
+        host.Send("scene.load Nowhere");
+        host.WaitFor("Все клиенты готовы к 'Nowhere'");
+
+        // A client that confirmed and left no longer counts; one that leaves unready ends the wait.
+        using var silent = new TcpClient("127.0.0.1", 7861);
+        System.Threading.Thread.Sleep(500); // accepted on the host's next frames
+        host.Send("scene.load Elsewhere");
+        host.WaitFor("(2/3)");
+        client.Kill();
+        host.WaitFor("OnServerDisconnect: connectionId=1");
+        System.Threading.Thread.Sleep(500);
+        Assert.DoesNotContain("готовы к 'Elsewhere'", host.Output);
+        silent.Close();
+        host.WaitFor("Все клиенты готовы к 'Elsewhere'");
     }
 
     [Fact]
