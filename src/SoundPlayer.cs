@@ -111,7 +111,8 @@ public sealed class SoundPlayer
         }
 
         // Clip choice, pitch and volume are all drawn from this one generator in a fixed order, so
-        // the same seed gives the same result on every client.
+        // the same seed gives the same result on every client, except a clip that would repeat that
+        // client's last one.
         var random = new System.Random(request.seed);
         AudioClip nearClip = request.clip != null ? request.clip : PickClip(request.clips != null && request.clips.Length > 0 ? request.clips : definition.Clips, random);
         if (nearClip == null)
@@ -243,12 +244,15 @@ public sealed class SoundPlayer
         }
 
         int index = random.Next(clips.Length);
+        // The step is drawn every time, so the draws after the clip stay the same for one seed whatever
+        // this client played before.
+        int step = 1 + random.Next(clips.Length - 1);
         // Avoids playing the same clip twice in a row from the same array; the remembered index is
         // per array instance.
         if (clips.Length > 1 && lastIndex.TryGetValue(clips, out int last) && last == index)
         {
             // Adds a step of 1 to n−1, so the new index always differs from the last one.
-            index = (index + 1 + random.Next(clips.Length - 1)) % clips.Length;
+            index = (index + step) % clips.Length;
         }
 
         lastIndex[clips] = index;

@@ -79,6 +79,17 @@ public class SoundTests
         message.soundId = 99;
         Assert.False(Server.Broadcast(message));
         TestScene.Run(0.1f);
+
+        // One seed gives every client the same pitch and volume, whatever each played before; only a repeat
+        // of a client's last clip takes the other one.
+        SoundRequest request = SoundRequest.At(Library.TestEvent, at);
+        request.seed = 7;
+        request.clips = new[] { Resources.Load<AudioClip>("Sounds/Clips/StepWalk"), Resources.Load<AudioClip>("Sounds/Clips/StepRun") };
+        var heardBefore = new SoundPlayer(new GameObject("Client that heard it before").transform);
+        var fresh = new SoundPlayer(new GameObject("Client that did not").transform);
+        string[] lines = Sounds(() => { heardBefore.Play(request); heardBefore.Play(request); fresh.Play(request); });
+        Assert.NotEqual(lines[1].Split(' ')[1], lines[2].Split(' ')[1]);
+        Assert.Equal(lines[1].Substring(lines[1].IndexOf(" volume ")), lines[2].Substring(lines[2].IndexOf(" volume ")));
     }
 
     [Fact]
