@@ -35,12 +35,13 @@ public class InputRebindingManager : MonoBehaviour
 
     private void OnEnable()
     {
-        Controls.Enable();
+        // A second copy has no Controls: it is enabled once and disabled at its destroy all the same.
+        Controls?.Enable();
     }
 
     private void OnDisable()
     {
-        Controls.Disable();
+        Controls?.Disable();
     }
 
     private void OnDestroy()

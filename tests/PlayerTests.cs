@@ -300,6 +300,10 @@ public class PlayerTests
         InputAction jump = manager.Controls.Player.Jump;
         try
         {
+            // A second manager, as a scene that holds one again brings, leaves without an error.
+            string second = TestSetup.Output(() => { new GameObject("Second input manager").AddComponent<InputRebindingManager>(); Simulate(0.05f); });
+            Assert.DoesNotContain("Exception", second);
+            Assert.Same(manager, InputRebindingManager.Instance);
             manager.StartRebind(jump, 0);
             Press(Key.J);
             Assert.Equal("<Keyboard>/j", jump.bindings[0].effectivePath);
