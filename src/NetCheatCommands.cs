@@ -103,11 +103,12 @@ public static class NetCheatCommands
         // Ищем через рефлексию по имени, чтобы не привязываться к точному имени поля в разных версиях пакета.
         var latencyField = sim.GetType()
             .GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-            .FirstOrDefault(f => f.Name.ToLowerInvariant().Contains("latency"));
+            // The name ends in "latency", so a field such as a latency spike multiplier is not taken.
+            .FirstOrDefault(f => f.Name.ToLowerInvariant().EndsWith("latency"));
 
         if (latencyField == null)
         {
-            Debug.LogWarning("[Cheat] Не найдено публичное поле с 'latency' в имени на LatencySimulation — откройте компонент в инспекторе и проверьте точное название поля вручную.");
+            Debug.LogWarning("[Cheat] Не найдено публичное поле с именем, оканчивающимся на 'latency', на LatencySimulation — откройте компонент в инспекторе и проверьте точное название поля вручную.");
             return;
         }
 
