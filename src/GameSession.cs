@@ -244,6 +244,7 @@ public class GameSession
                 Debug.LogWarning($"[Session] В загруженной партии нет свободного места для {pair.Key} — отключаю connectionId={pair.Value.connectionId}.");
                 connectionsByPlayer.Remove(pair.Key);
                 playersByConnection.Remove(pair.Value.connectionId);
+                addresses.Remove(pair.Key);
                 pair.Value.Disconnect();
                 continue;
             }
