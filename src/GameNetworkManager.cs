@@ -5,7 +5,7 @@ using UnityEngine;
 using CyviNia.Voice;
 
 /// <summary>
-/// Игровой NetworkManager поверх Mirror (ROADMAP, Игровое ядро, StateMachines, Multiplayer & Steamworks).
+/// Игровой NetworkManager поверх Mirror.
 /// Транспорт выбирается стандартным способом Mirror — назначением компонента <see cref="NetworkManager.transport"/>
 /// на объект с NetworkManager в инспекторе. Steam-сборка подставит Steam-транспорт заменой компонента
 /// транспорта в сцене.
@@ -16,7 +16,7 @@ using CyviNia.Voice;
 [AddComponentMenu("Network/Game Network Manager")]
 public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDriver
 {
-    /// <summary>Жёсткий лимит игроков за сессию (ROADMAP: 2–4; ТЗ — до 4 человек).</summary>
+    /// <summary>Жёсткий лимит игроков за сессию (2–4 человека).</summary>
     public const int MaxPlayers = 4;
 
     [Header("Smoke Test")]
@@ -81,7 +81,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     public GameSession Session => session;
 
     /// <summary>Оркестратор миграции хоста — состояние и причина смены, как их видят UI и снимок
-    /// боя ADR-2026-08-01-07.</summary>
+    /// боя.</summary>
     public HostMigration Migration => migration;
 
     /// <summary>Идентификатор текущей партии: на хосте — из состояния, во время поиска преемника — из снимка
@@ -111,10 +111,10 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     /// <summary>Реальное время с запуска — по нему отсчитываются снимки, пауза и миграция.</summary>
     static double Now => Time.realtimeSinceStartupAsDouble;
 
-    /// <summary>Кольцо снимков для отладочных кнопок и (Chunks 22–24, ADR-2026-08-01-03) логирования миграции.</summary>
+    /// <summary>Кольцо снимков для отладочных кнопок и логирования миграции.</summary>
     public SnapshotStore Snapshots => snapshots ?? (snapshots = new SnapshotStore(SessionParameters.StoredSnapshotCount));
 
-    /// <summary>Параметры срока жизни снимков и внутрисекундных событий — по ADR-2026-08-01-03; задаются ассетом
+    /// <summary>Параметры срока жизни снимков и внутрисекундных событий; задаются ассетом
     /// <see cref="NetworkSessionParameters"/>, назначенным в инспекторе. Без назначения — значения по умолчанию с предупреждением.</summary>
     public NetworkSessionParameters SessionParameters
     {
@@ -132,7 +132,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>Параметры голоса; задаются ассетом <see cref="VoiceParameters"/>,
-    /// назначенным в инспекторе. Без назначения — значения по умолчанию с предупреждением (ADR-2026-08-02-01).</summary>
+    /// назначенным в инспекторе. Без назначения — значения по умолчанию с предупреждением.</summary>
     public VoiceParameters VoiceParameters
     {
         get
@@ -147,7 +147,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>Общие параметры гемов и хижин — задаются ассетом <see cref="MatchGemParameters"/>, назначенным
-    /// в инспекторе; без назначения — значения по умолчанию с предупреждением (ADR-2026-08-03-01).</summary>
+    /// в инспекторе; без назначения — значения по умолчанию с предупреждением.</summary>
     public MatchGemParameters GemParameters
     {
         get
@@ -162,7 +162,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>Локальные настройки голоса; задаются ассетом
-    /// <see cref="VoiceLocalSettings"/> (ADR-2026-08-02-02).</summary>
+    /// <see cref="VoiceLocalSettings"/>.</summary>
     VoiceLocalSettings VoiceLocalSettings
     {
         get
@@ -176,11 +176,11 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         }
     }
 
-    /// <summary>Событие подключения пира (Chunk 22 лога миграции); срабатывает при подключении клиента к серверу
+    /// <summary>Событие подключения пира (для лога миграции); срабатывает при подключении клиента к серверу
     /// и при подключении локального клиента к хосту.</summary>
     public static event System.Action OnPeerConnectedStatic;
 
-    /// <summary>Событие отключения пира (Chunk 22 лога миграции); срабатывает и на сервере, и на клиенте.</summary>
+    /// <summary>Событие отключения пира (для лога миграции); срабатывает и на сервере, и на клиенте.</summary>
     public static event System.Action OnPeerDisconnectedStatic;
 
     /// <summary>Реализация <see cref="INetworkService"/> через статическое событие.</summary>
@@ -212,10 +212,10 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         base.StartHost();
     }
 
-    /// <summary>Вступление в партию по адресу, сохранённому в текущем UI и транспорте сборки
-    /// (ROADMAP, Session & Rejoin: "Join/Rejoin by address/SteamID"). Отдельно от Mirror-метода
+    /// <summary>Вступление в партию по адресу, сохранённому в текущем UI и транспорте сборки.
+    /// Отдельно от Mirror-метода
     /// StartClient(uri): тот работает с <see cref="Uri"/>, который этот проект
-    /// не использует (ADR-2026-07-31-03). <see cref="NetworkManager.networkAddress"/> у транспорта
+    /// не использует. <see cref="NetworkManager.networkAddress"/> у транспорта
     /// Steam — SteamID хоста, IP — у остальных.</summary>
     public void StartClient(string address)
     {
@@ -224,10 +224,10 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>
-    /// Выход игрока из партии (ROADMAP, Session & Rejoin: "Player can leave game").
+    /// Выход игрока из партии.
     /// Хост: перед выходом рассылает клиентам последний снимок вместе с флагом "хост уходит" —
-    /// преемник начнёт миграцию со своим снимком, не дожидаясь периодической рассылки
-    /// (ADR-04, путь Chunk 23). Клиент: закрывает подключение.
+    /// преемник начнёт миграцию со своим снимком, не дожидаясь периодической рассылки.
+    /// Клиент: закрывает подключение.
     /// В обоих случаях остановка Mirror ведёт к OnStopServer/OnStopClient — очистку делает тот же код,
     /// что и при обычном обрыве связи.
     /// </summary>
@@ -254,8 +254,8 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>Выход хоста: рассылка финального снимка и сообщения "хост уходит" удалённым клиентам
-    /// и выталкивание пакетов — без этого ушедшему хосту нечего предложить преемнику
-    /// (ADR-2026-08-01-04). <paramref name="stop"/> — остановить и хост (кнопка Leave в игре)
+    /// и выталкивание пакетов — без этого ушедшему хосту нечего предложить преемнику.
+    /// <paramref name="stop"/> — остановить и хост (кнопка Leave в игре)
     /// или оставить остановку на закрытие приложения.</summary>
     void LeaveAsHost(bool stop)
     {
@@ -304,8 +304,8 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         method?.Invoke(null, null);
     }
 
-    /// <summary>Закрытие окна/процесса хостом рассылает клиентам финальный снимок так же, как кнопка Leave
-    /// (ADR-2026-08-01-04), — преемник получает последнее состояние партии.</summary>
+    /// <summary>Закрытие окна/процесса хостом рассылает клиентам финальный снимок так же, как кнопка Leave,
+    /// — преемник получает последнее состояние партии.</summary>
     public override void OnApplicationQuit()
     {
         // Setting quitting before the base shutdown stops the resulting OnClientDisconnect from
@@ -412,7 +412,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>
-    /// Спаун сетевого объекта (ADR-2026-08-01-02): вместо прямого вызова Mirror NetworkServer.Spawn
+    /// Спаун сетевого объекта: вместо прямого вызова Mirror NetworkServer.Spawn
     /// объект берётся через пул <see cref="PoolManager.GetNetworked"/>. Вызывать только на сервере.
     /// </summary>
     public GameObject SpawnNetworked(GameObject prefab, Vector3 position, Quaternion rotation)
@@ -435,7 +435,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         return instance;
     }
 
-    /// <summary>Деспавн: объект возвращается в пул (ADR-2026-08-01-02); без пула уничтожается напрямую.
+    /// <summary>Деспавн: объект возвращается в пул; без пула уничтожается напрямую.
     /// Вызывать только на сервере.</summary>
     public void DespawnNetworked(GameObject instance)
     {
@@ -518,8 +518,8 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         }
         session = new GameSession(playerPrefab, matchStatePrefab, gemPrefab, layout, MatchLogFolder, GemParameters);
         session.SnapshotRequested += RequestSnapshot;
-        // Снимки партии складываются в кольцо; после миграции партия продолжается с переданного состояния
-        // (ADR-2026-08-01-07), иначе стартует новая.
+        // Снимки партии складываются в кольцо; после миграции партия продолжается с переданного состояния,
+        // иначе стартует новая.
         snapshotBroadcaster = new SnapshotBroadcaster(
             SessionParameters,
             session.CreateSnapshot,
@@ -580,8 +580,8 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     /// <summary>Папка логов партий в постоянном хранилище Unity — одинаковая на всех платформах и у хоста, и у клиента.</summary>
     static string MatchLogFolder => System.IO.Path.Combine(Application.persistentDataPath, "MatchLogs");
 
-    /// <summary>Запись наблюдения миграции в локальный лог игрока (ADR-2026-08-01-08);
-    /// клиентское событие не уходит на хост — у каждого игрока своя папка (ADR-2026-08-01-03).</summary>
+    /// <summary>Запись наблюдения миграции в локальный лог игрока;
+    /// клиентское событие не уходит на хост — у каждого игрока своя папка.</summary>
     void RecordMigrationEvent(MatchEventType type, string details)
     {
         // Migration events use the migration snapshot's state. The local player can be null if the
@@ -595,7 +595,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     {
         base.Update();
         // Хост заранее сообщил о выходе: клиент сам закрывает подключение, и миграция начинается сразу,
-        // не дожидаясь обрыва связи (ADR-04, путь Chunk 23).
+        // не дожидаясь обрыва связи.
         if (hostLeavingReceived && NetworkClient.active && !NetworkServer.active)
         {
             StopClient();
@@ -612,7 +612,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         }
     }
 
-    /// <summary>Рассылка паузы матча удалённым клиентам (ADR-2026-08-02-03): пока пауза активна, хост
+    /// <summary>Рассылка паузы матча удалённым клиентам: пока пауза активна, хост
     /// повторяет сообщение раз в <see cref="PauseBroadcastInterval"/> — повторы чинят потерю одного сообщения;
     /// после снятия паузы один раз рассылается её снятие.</summary>
     void BroadcastPause()
@@ -694,14 +694,14 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         GUILayout.EndArea();
     }
 
-    /// <summary>Запрос внеочередного снимка по событию (ADR-2026-08-01-03). Только на хосте.</summary>
+    /// <summary>Запрос внеочередного снимка по событию. Только на хосте.</summary>
     public void RequestSnapshot(string reason)
     {
         if (NetworkServer.active) snapshotBroadcaster?.Request(reason);
     }
 
-    /// <summary>Сохранение: на хосте — снимок состояния в настоящий момент, добавленный в кольцо снимков
-    /// (ADR-2026-08-01-03); на клиенте — последний полученный снимок.</summary>
+    /// <summary>Сохранение: на хосте — снимок состояния в настоящий момент, добавленный в кольцо снимков;
+    /// на клиенте — последний полученный снимок.</summary>
     public SnapshotRecord CaptureSnapshot()
     {
         // The host serializes and then deserializes, so the stored record matches what clients
@@ -722,8 +722,8 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>
-    /// Загрузка сохранённого снимка: применение данных без слияния с текущим состоянием — снимок полон
-    /// (ADR-2026-08-01-03). Только на хосте.
+    /// Загрузка сохранённого снимка: применение данных без слияния с текущим состоянием — снимок полон.
+    /// Только на хосте.
     /// </summary>
     public bool TryLoadSnapshot(byte[] bytes, out string error)
     {
@@ -751,7 +751,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
     }
 
     /// <summary>Серверные системы матча, берущие состояние партии: источник случайных бросков лута
-    /// (детерминированность — ADR-2026-08-01-09) и подписка на состояние матча (ROADMAP, Chunk 17).</summary>
+    /// (ради детерминированности) и подписка на состояние матча.</summary>
     void BindMatchSystems()
     {
         if (LootSpawnManager.Instance != null && session?.State != null)
@@ -857,7 +857,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
         // If there is no transport, a default address is used, and the session decides whether
         // that is acceptable.
         PlayerAddress address = sessionTransport?.GetAddress(conn) ?? default;
-        // Вход перепроверяется тем же решением, что принимало рукопожатие (ADR-2026-08-01-05):
+        // Вход перепроверяется тем же решением, что принимало рукопожатие:
         // проверка не должна зависеть от чужого порядка вызовов.
         JoinDecision decision = session != null
             ? session.TryJoin(conn, sessionData, address)
@@ -882,7 +882,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
 
     /// <summary>
     /// Дополняет базовый макет хижинами и локациями гемов, собранными из активных объектов
-    /// <see cref="Hut"/>/<see cref="GemLocation"/> на сцене (ADR-2026-08-01-10).
+    /// <see cref="Hut"/>/<see cref="GemLocation"/> на сцене.
     /// Сцена матча — эталон слотов хижин: хижины сцены задают порядок мест и их цвета.
     /// </summary>
     MatchLayoutData BuildLayout()
@@ -933,7 +933,7 @@ public class GameNetworkManager : NetworkManager, INetworkService, IMigrationDri
             if (data.hutPlaces.Count > MaxPlayers)
             {
                 // Лимит игроков равен числу хижин — лишние места сцены отбрасываются, номера хижин остаются
-                // стабильными (ADR-2026-08-01-10).
+                // стабильными.
                 data.hutPlaces.RemoveRange(MaxPlayers, data.hutPlaces.Count - MaxPlayers);
             }
             if (data.landingPoints.Count == 0)

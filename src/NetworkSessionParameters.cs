@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Параметры сетевой сессии: снимки состояния, тайм-ауты и пауза при смене хоста
-/// (ADR-2026-08-01-03). Значения по умолчанию позволяют перенести партию меньше чем за минуту.
+/// Параметры сетевой сессии: снимки состояния, тайм-ауты и пауза при смене хоста.
+/// Значения по умолчанию позволяют перенести партию меньше чем за минуту.
 /// </summary>
 [CreateAssetMenu(fileName = "NetworkSessionParameters", menuName = "Game/Network Session Parameters")]
 public class NetworkSessionParameters : ScriptableObject

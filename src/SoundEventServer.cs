@@ -4,7 +4,7 @@ using Mirror;
 using UnityEngine;
 
 /// <summary>
-/// Серверная сторона игровых звуков-событий (ТЗ §19.8–19.9).
+/// Серверная сторона игровых звуков-событий.
 /// </summary>
 public sealed class SoundEventServer
 {

@@ -41,7 +41,7 @@ public struct SoundRequest
 
 /// <summary>
 /// Пул голосов клиента. Звук с дальним вариантом играет двумя источниками с блендом по дистанции
-/// до слушателя (ТЗ §19.4–19.5).
+/// до слушателя.
 ///
 /// <para>Пул не привязан к префабу: 3D-источники собираются кодом.</para>
 /// </summary>
@@ -99,7 +99,7 @@ public sealed class SoundPlayer
         Vector3 position = request.follow != null ? request.follow.position : request.position;
         float silenceDistance = definition.SilenceDistance * multiplier;
 
-        // Решение о слышимости принимает хост раньше (ТЗ §19.9); здесь только грубая отсечка,
+        // Решение о слышимости принимает хост раньше; здесь только грубая отсечка,
         // чтобы не захватывать голос заранее неслышного источника.
         Transform listenerTransform = GetListener();
         // With no active listener the distance is taken as 0, so the sound is not cut off and

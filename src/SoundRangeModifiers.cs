@@ -16,7 +16,7 @@ public readonly struct SoundContext
     }
 }
 
-/// <summary>Множитель дальности слышимости звука по типу поверхности, на которой стоит персонаж (ТЗ §19.6).</summary>
+/// <summary>Множитель дальности слышимости звука по типу поверхности, на которой стоит персонаж.</summary>
 public sealed class SurfaceRangeModifier : ISoundRangeModifier
 {
     public float GetRangeMultiplier(in SoundContext context)
@@ -26,7 +26,7 @@ public sealed class SurfaceRangeModifier : ISoundRangeModifier
     }
 }
 
-/// <summary>Множитель дальности слышимости звука по режиму движения инициатора (ТЗ §19.7).</summary>
+/// <summary>Множитель дальности слышимости звука по режиму движения инициатора.</summary>
 public sealed class MovementModeRangeModifier : ISoundRangeModifier
 {
     public float GetRangeMultiplier(in SoundContext context)
