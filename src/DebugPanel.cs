@@ -67,7 +67,7 @@ public class DebugPanel : MonoBehaviour
     private readonly float[] sortedFrameTimes = new float[FrameSampleCount];
     private int frameSampleIndex;
     private int frameSamples;
-    private float deltaTime;
+    private float medianFrameTime;
     private bool isOpen;
 
     // Исходные настройки частоты кадров; панель меняет их лишь по явному
@@ -238,7 +238,7 @@ public class DebugPanel : MonoBehaviour
         // The median of the filled samples: with 120 samples it takes index 60 of the sorted copy,
         // so single spikes don't move the FPS figure. Sorting a copy keeps the ring buffer in
         // arrival order, and frameSamples limits the sort to slots that have been written.
-        deltaTime = sortedFrameTimes[frameSamples / 2];
+        medianFrameTime = sortedFrameTimes[frameSamples / 2];
     }
 
     // Порядок исполнения 1000 ставит этот FixedUpdate после перемещения
@@ -472,7 +472,7 @@ public class DebugPanel : MonoBehaviour
 
     private float CurrentFps
     {
-        get { return deltaTime > 0f ? 1f / deltaTime : 0f; }
+        get { return medianFrameTime > 0f ? 1f / medianFrameTime : 0f; }
     }
 
     /// <summary>
@@ -495,7 +495,7 @@ public class DebugPanel : MonoBehaviour
     private void OnGUI()
     {
         string fpsLine = FormattableString.Invariant(
-            $"FPS: {CurrentFps:0.0} ({deltaTime * 1000f:0.0} ms)");
+            $"FPS: {CurrentFps:0.0} ({medianFrameTime * 1000f:0.0} ms)");
         // While the panel is closed, only the FPS line is drawn.
         if (!isOpen)
         {

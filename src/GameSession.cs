@@ -345,8 +345,8 @@ public class GameSession
             CapturePlayer(player);
             // A player never seen before is treated as having been alive, so a player first seen
             // dead counts as a death.
-            bool previous = !lastAlive.TryGetValue(player.id, out bool knownBefore) || knownBefore;
-            if (previous == player.isAlive) continue;
+            bool wasAlive = !lastAlive.TryGetValue(player.id, out bool lastKnownAlive) || lastKnownAlive;
+            if (wasAlive == player.isAlive) continue;
             lastAlive[player.id] = player.isAlive;
             if (!player.isAlive)
                 OnPlayerDied(player);

@@ -200,18 +200,18 @@ public partial class GemBagController : NetworkBehaviour
         // Slots cover the larger of capacity and bag size so extra gems still show. Example:
         // capacity 5 gives 130 + 24 + 5*34 + 4*8 = 356 px wide.
         int slots = Mathf.Max(capacity, Bag.Count);
-        const float remaining = 130f;
+        const float labelWidth = 130f;
         const float slotSize = 34f;
         const float slotSpacing = 8f;
-        float panelWidth = remaining + 24f + slots * slotSize + (slots - 1) * slotSpacing;
+        float panelWidth = labelWidth + 24f + slots * slotSize + (slots - 1) * slotSpacing;
         const float panelHeightFull = 58f;
         Rect panel = new Rect((Screen.width - panelWidth) * 0.5f, Screen.height - panelHeightFull - 24f, panelWidth, panelHeightFull);
         DrawPanel(panel);
 
         bagStyle.alignment = TextAnchor.MiddleLeft;
-        GUI.Label(new Rect(panel.x + 12f, panel.y, remaining, panelHeightFull), $"Гемы {Bag.Count}/{capacity}", bagStyle);
+        GUI.Label(new Rect(panel.x + 12f, panel.y, labelWidth, panelHeightFull), $"Гемы {Bag.Count}/{capacity}", bagStyle);
 
-        float startX = panel.x + 12f + remaining;
+        float startX = panel.x + 12f + labelWidth;
         float slotY = panel.y + 12f;
         for (int i = 0; i < slots; i++)
         {

@@ -129,10 +129,10 @@ public class MatchGameplay
             }
         }
 
-        int was = insideHut.TryGetValue(player.id, out int previous) ? previous : -1;
+        int previousPlace = insideHut.TryGetValue(player.id, out int storedPlace) ? storedPlace : -1;
         // Only a change of hut fires an event, so standing still inside does not repeat entry.
         // Moving straight from one hut into another counts as a new entry.
-        if (inside != was)
+        if (inside != previousPlace)
         {
             insideHut[player.id] = inside;
             if (inside >= 0)

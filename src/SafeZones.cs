@@ -60,7 +60,7 @@ public static class SafeZones
         if (player == null) return false;
 
         float radius = Radius;
-        bool impenetrable = MatchGemParameters.Current.SafeZoneProtection == SafeZoneProtection.AllPlayers;
+        bool protectsAllPlayers = MatchGemParameters.Current.SafeZoneProtection == SafeZoneProtection.AllPlayers;
         // The player's own hut is looked up once. Without state or a valid hut id, only
         // all-players protection can apply.
         HutState ownHut = state != null && player.hutId.IsValid ? state.FindHut(player.hutId) : null;
@@ -74,7 +74,7 @@ public static class SafeZones
 
             // The scene index is compared with the state's place index, and the two must agree for
             // owner-only protection to work.
-            if (impenetrable || (ownHut != null && ownHut.placeIndex == hut.Index))
+            if (protectsAllPlayers || (ownHut != null && ownHut.placeIndex == hut.Index))
             {
                 return true;
             }

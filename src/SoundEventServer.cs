@@ -72,7 +72,7 @@ public sealed class SoundEventServer
         GameSession current = session();
         // Audible radius on the server: silence distance times the message multiplier, e.g. 30 m ×
         // 0.5 = 15 m.
-        float baseDistance = definition.SilenceDistance * message.multiplier;
+        float audibleDistance = definition.SilenceDistance * message.multiplier;
 
         foreach (PlayerState player in state.players)
         {
@@ -90,7 +90,7 @@ public sealed class SoundEventServer
             }
 
             // Решение о слышимости только здесь, на инициаторе не перепроверяется.
-            if (Vector3.Distance(message.position, player.position) <= baseDistance)
+            if (Vector3.Distance(message.position, player.position) <= audibleDistance)
             {
                 Sent++;
                 connection.Send(message);

@@ -224,11 +224,11 @@ namespace CyviNia.Voice
             Device chosen = null;
 
             // An empty microphone setting means "first device found".
-            foreach (Device device in Mic.AvailableDevices)
+            foreach (Device candidate in Mic.AvailableDevices)
             {
-                if (string.IsNullOrEmpty(settings.Microphone) || device.Name == settings.Microphone)
+                if (string.IsNullOrEmpty(settings.Microphone) || candidate.Name == settings.Microphone)
                 {
-                    chosen = device;
+                    chosen = candidate;
                     break;
                 }
             }
