@@ -9,7 +9,7 @@ using UnityEngine;
 /// </summary>
 public static class GameLog
 {
-    private const int KeptFiles = 20;
+    public const int KeptFiles = 20;
     private static readonly object sync = new object();
     private static StreamWriter writer;
     private static string filePath;

@@ -88,8 +88,7 @@ public static class GemCheatCommands
     [CheatCommand("gem.spawnall", "Заполнить гемами все пустые активные слоты (только на хосте)")]
     static void SpawnAll(string[] args)
     {
-        GameNetworkManager manager = NetworkManager.singleton as GameNetworkManager;
-        MatchGameplay gameplay = manager?.Session?.Gameplay;
+        MatchGameplay gameplay = (NetworkManager.singleton as GameNetworkManager)?.Session?.Gameplay;
         // Both conditions are required. A client has no server, and a host that has not started a
         // match has no Gameplay object.
         if (!NetworkServer.active || gameplay == null)

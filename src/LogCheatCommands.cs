@@ -15,7 +15,7 @@ public static class LogCheatCommands
 
     [CheatCommand("log.path", "Показать путь к текущему файлу лога")]
     private static void ShowPath(string[] args)
-        => Debug.Log($"[Cheat] Лог: {GameLog.FilePath ?? "не пишется"} (папка {GameLog.Folder}, хранится последних {20})");
+        => Debug.Log($"[Cheat] Лог: {GameLog.FilePath ?? "не пишется"} (папка {GameLog.Folder}, хранится последних {GameLog.KeptFiles})");
 
     [CheatCommand("log.open", "Открыть папку с логами")]
     private static void OpenFolder(string[] args)

@@ -109,8 +109,7 @@ public class NetworkGem : NetworkBehaviour, IInteractable
     /// </summary>
     public void OnInteract(NetworkIdentity interactor)
     {
-        var game = NetworkManager.singleton as GameNetworkManager;
-        MatchGameplay gameplay = game?.Session?.Gameplay;
+        MatchGameplay gameplay = (NetworkManager.singleton as GameNetworkManager)?.Session?.Gameplay;
         if (gameplay == null)
         {
             Debug.LogWarning($"[Gems] Подбор гема {gemId}: партия не запущена.");
